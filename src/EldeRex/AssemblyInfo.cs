@@ -1,0 +1,3 @@
+using System.Web.UI;
+
+[assembly: WebResource("EldeRex.avatar.gif", "image/gif")]
