@@ -11,6 +11,14 @@ fcgi=$((port + 1))
 dotnet build "$here/src/EldeRex.csproj" -c Release -nologo -v q -o "$site/bin"
 mkdir -p "$site/Images"
 cp -r "$here/src/EldeRex/Images/EldeRex" "$site/Images/"
+# On SharePoint, the part finds its template files and licence file beside the _layouts folder. Mono maps
+# "~\_layouts" to "<site>/\_layouts", so the part opens "<site>/\Images\EldeRex\X.txt" and
+# "<site>/\Features\EldeRex\License.txt": on Linux, one file name each. Link those names to the site's files.
+for f in "$site"/Images/EldeRex/* "$site"/Features/EldeRex/*; do
+    [ -e "$f" ] || continue
+    rel="${f#"$site"/}"
+    ln -sfn "$rel" "$site/\\${rel//\//\\}"
+done
 
 run="$(mktemp -d)"
 cat > "$run/nginx.conf" <<CONF
@@ -20,6 +28,7 @@ pid $run/nginx.pid;
 error_log $run/error.log;
 events {}
 http {
+    include /etc/nginx/mime.types;
     access_log off;
     client_body_temp_path $run/body;
     fastcgi_temp_path $run/fastcgi;
@@ -50,7 +59,7 @@ stop() {
 }
 trap stop INT TERM EXIT
 
-MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$site"/ /socket=tcp:127.0.0.1:$fcgi &
+fastcgi-mono-server4 /applications=/:"$site"/ /socket=tcp:127.0.0.1:$fcgi &
 pids+=($!)
 nginx -c "$run/nginx.conf" &
 pids+=($!)
