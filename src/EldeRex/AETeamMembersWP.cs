@@ -469,6 +469,7 @@ namespace EldeRex
 
         protected override void CreateChildControls()
         {
+            myFilterValue = System.Web.HttpContext.Current.Request.QueryString["accountname"] ?? "";
 
             isDisabled = (this.Page.Request.QueryString["AEdisabled"] == "1" || this.Title.EndsWith("/disabled")); // enable|disable via link or Title
             if (isDisabled) return;
