@@ -27,16 +27,8 @@ namespace EldeRex.Tests
             while (!File.Exists(Path.Combine(repo, "run.sh"))) repo = Path.GetDirectoryName(repo);
 
             Dir = Path.Combine(Path.GetTempPath(), "eldrex-site-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(Dir, "App_Data"));
-            foreach (string f in Directory.GetFiles(Path.Combine(repo, "example"), "*.*", SearchOption.AllDirectories))
-            {
-                string rel = f.Substring(repo.Length + "example/".Length + 1);
-                if (rel.StartsWith("bin/") || rel.StartsWith("Images/")) continue;
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Dir, rel)));
-                File.Copy(f, Path.Combine(Dir, rel));
-            }
-            foreach (string f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Pages")))
-                File.Copy(f, Path.Combine(Dir, Path.GetFileName(f)));
+            Copy(Path.Combine(repo, "example"), Dir);
+            Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SiteFiles"), Dir);
             string data = Path.Combine(Dir, "App_Data", "SharePoint.xml");
             File.WriteAllText(data, Regex.Replace(File.ReadAllText(data), "<farm version=\"[^\"]*\"", "<farm version=\"" + farmVersion + "\""));
 
@@ -69,6 +61,26 @@ namespace EldeRex.Tests
                     throw;
                 }
             }
+        }
+
+        static void Copy(string from, string to)
+        {
+            foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string rel = f.Substring(from.Length + 1);
+                if (rel.StartsWith("bin/") || rel.StartsWith("\\") || rel.StartsWith("Images/") && from.EndsWith("example")) continue; // run.sh's
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(to, rel)));
+                File.Copy(f, Path.Combine(to, rel));
+            }
+        }
+
+        // A query string of the names and values given in turn.
+        public static string Q(params string[] nameValues)
+        {
+            string q = "";
+            for (int i = 0; i < nameValues.Length; i += 2)
+                q += (i > 0 ? "&" : "") + nameValues[i] + "=" + Uri.EscapeDataString(nameValues[i + 1]);
+            return q;
         }
 
         static int FreePort()
