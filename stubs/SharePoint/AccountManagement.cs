@@ -7,13 +7,11 @@ namespace System.DirectoryServices.AccountManagement
 {
     public enum ContextType
     {
-        Machine,
         Domain
     }
 
     public enum IdentityType
     {
-        SamAccountName,
         Name
     }
 

@@ -215,12 +215,11 @@ namespace Microsoft.SharePoint
             get { return GetContext(SPContext.Current.Site); }
         }
 
+        // One farm, one User Profile service: every site has the same context.
         public static SPServiceContext GetContext(SPSite site)
         {
-            return new SPServiceContext { Site = site };
+            return new SPServiceContext();
         }
-
-        public SPSite Site { get; private set; }
     }
 
     // Stand-in for SharePoint's sign-in: it sets the data file's user as the request's user.

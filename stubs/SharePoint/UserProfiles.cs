@@ -13,12 +13,9 @@ namespace Microsoft.Office.Server.UserProfiles
     {
         internal Property(XElement property)
         {
-            Name = FarmData.Get(property, "name");
             DisplayName = FarmData.Get(property, "displayName");
             IsMultivalued = FarmData.Get(property, "multiValued") == "true";
         }
-
-        public string Name { get; private set; }
 
         public string DisplayName { get; private set; }
 

@@ -4,17 +4,11 @@ namespace System.Web.UI.WebControls.WebParts
 {
     public class WebPartDisplayMode
     {
-        public WebPartDisplayMode(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; private set; }
     }
 
     public class WebPartManager : Control
     {
-        public static readonly WebPartDisplayMode EditDisplayMode = new WebPartDisplayMode("Edit");
+        public static readonly WebPartDisplayMode EditDisplayMode = new WebPartDisplayMode();
 
         // null is browse mode: the host sets EditDisplayMode while the tool pane is open.
         public WebPartDisplayMode DisplayMode { get; set; }

@@ -74,7 +74,8 @@ namespace EldeRex.Tests
         [Fact]
         public void ToolPaneShowsTheEditorWithDaysLeft()
         {
-            string page = site.Get("Default.aspx?ToolPaneView=2");
+            string page = site.Get("Default.aspx?ToolPaneView=2&AEtrace=99");
+            Assert.Contains("<li>wpEditor=True", page);
             Assert.Contains("<div id=\"TeamMembers_editorPart\">", page);
             Assert.Contains("Team Members Web Part", page);
             Assert.Contains("<span style='color:gray'>Version 1.0.66</span>", page);
