@@ -26,7 +26,7 @@ namespace EldeRex.Tests
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "run.sh"))) repo = Path.GetDirectoryName(repo);
 
-            Dir = Path.Combine(Path.GetTempPath(), "eldrex-site-" + Guid.NewGuid().ToString("N"));
+            Dir = Path.Combine(Path.GetTempPath(), "elderex-site-" + Guid.NewGuid().ToString("N"));
             Copy(Path.Combine(repo, "example"), Dir);
             Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SiteFiles"), Dir);
             string data = Path.Combine(Dir, "App_Data", "SharePoint.xml");
