@@ -71,8 +71,15 @@ namespace EldeRex.Tests
         public void GroupFilterErrorsAreReported()
         {
             Assert.Contains("Group Filter Error: ", site.Get("Default.aspx?" + Q("group", "Contoso Owners")));
-            // Mono does not implement HostingEnvironment.Impersonate, which the AD find needs.
-            Assert.Contains("AD Group Filter Find Error: ", site.Get("Default.aspx?" + Q("group", "$CONTOSO\\Testers")));
+        }
+
+        [Fact]
+        public void GroupFilterFindsDomainGroupMembersRecursively()
+        {
+            string[] engineering = { "carol", "frank", "grace", "irene", "dave" };
+            Assert.Equal(engineering, List("group", "$CONTOSO\\Engineering"));
+            Assert.Equal(engineering, List("group", "$CONTOSO\\Engineering/suppressdomain"));
+            Assert.Contains("No users found", site.Get("Default.aspx?" + Q("template", "({AccountName})", "group", "$CONTOSO\\Nobody")));
         }
     }
 }
