@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Xunit;
 using static EldeRex.Tests.Site;
 
@@ -47,10 +49,28 @@ namespace EldeRex.Tests
         }
 
         [Fact]
-        public void ExpiredEvaluationAndMalformedKeys()
+        public void EvaluationCountsFromTheSavedInstallDate()
+        {
+            string store = Path.Combine(site.Dir, "App_Data", "Personalization.txt");
+            File.Delete(store);
+            try
+            {
+                Assert.Contains("<font color=green>30 day Evaluation period: 30 days left</font>", site.Get("Default.aspx?ToolPaneView=2"));
+                Assert.Matches("^~/Default.aspx\tTeamMembers\tInstallDate\t" + DateTime.Now.ToString("yyyy-MM-dd") + "T", Assert.Single(File.ReadAllLines(store)));
+
+                File.WriteAllText(store, "~/Default.aspx\tTeamMembers\tInstallDate\t" + DateTime.Now.AddDays(-31).ToString("o"));
+                Assert.Contains("<br>30 day Evaluation period has expired!<br><b><a href='http://www.vendor.example/apps/page.asp?Q=5819'><font color=#cc0000>Evaluation Version</font>", site.Get("Default.aspx"));
+            }
+            finally
+            {
+                File.Delete(store);
+            }
+        }
+
+        [Fact]
+        public void MalformedKeysAreReported()
         {
             string page = site.Get("Parts.aspx");
-            Assert.Contains("<br>30 day Evaluation period has expired!<br><b><a href='http://www.vendor.example/apps/page.asp?Q=5819'><font color=#cc0000>Evaluation Version</font>", page);
             Assert.Contains("<br>Invalid License Key<br><b>", page);
             Assert.Contains("<br><br>License Key Error<br><b>", page);
         }

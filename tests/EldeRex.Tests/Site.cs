@@ -69,6 +69,7 @@ namespace EldeRex.Tests
             {
                 string rel = f.Substring(from.Length + 1);
                 if (rel.StartsWith("bin/") || rel.StartsWith("\\") || rel.StartsWith("Images/") && from.EndsWith("example")) continue; // run.sh's
+                if (rel == "App_Data/Personalization.txt") continue; // the example's own
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(to, rel)));
                 File.Copy(f, Path.Combine(to, rel));
             }

@@ -1,12 +1,5 @@
 <%@ Page Language="C#" %>
 <%@ Register Assembly="EldeRex" Namespace="EldeRex" TagPrefix="ae" %>
-<script runat="server">
-    // Personalization would hold the install date; Mono can't take a DateTime tag attribute.
-    void Page_Init(object sender, EventArgs e)
-    {
-        Expired.InstallDate = new DateTime(2020, 1, 1);
-    }
-</script>
 <!DOCTYPE html>
 <html>
 <head runat="server"><title>Parts</title></head>
@@ -17,7 +10,6 @@
         <ae:AETeamMembers ID="Row" runat="server" Template="({AccountName})" PropertyFilter="FirstName='Bob'" HeaderText=">Row Header" />
         <ae:AETeamMembers ID="Raw" runat="server" Template="({AccountName})" PropertyFilter="FirstName='Bob'" HeaderText="@<h2>Raw</h2>" />
         <ae:AETeamMembers ID="Custom" runat="server" Template="({AccountName})" PropertyFilter="FirstName='Bob'" HeaderText="!<h3>Custom</h3>" />
-        <ae:AETeamMembers ID="Expired" runat="server" Template="({AccountName})" PropertyFilter="FirstName='Bob'" />
         <ae:AETeamMembers ID="BadKey" runat="server" Template="({AccountName})" PropertyFilter="FirstName='Bob'" LicenseKey="AETM-1-2-3-4-5" />
         <ae:AETeamMembers ID="BrokenKey" runat="server" Template="({AccountName})" PropertyFilter="FirstName='Bob'" LicenseKey="AETM-2-x" />
         <ae:AETeamMembers ID="Disabled" runat="server" Template="({AccountName})" Title="Team/disabled" />
