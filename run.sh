@@ -9,8 +9,12 @@ site="$(cd "${2:-$here/example}" && pwd)"
 fcgi=$((port + 1))
 
 dotnet build "$here/src/EldeRex.csproj" -c Release -nologo -v q -o "$site/bin"
-mkdir -p "$site/Images"
+mkdir -p "$site/Images" "$site/_layouts/15"
 cp -r "$here/src/EldeRex/Images/EldeRex" "$site/Images/"
+# The part's details page, at SharePoint 2010's and 2013's layouts paths, and the stand-in for SharePoint's dialog script.
+cp -r "$here/src/EldeRex/Layouts/EldeRex" "$site/_layouts/"
+cp -r "$here/src/EldeRex/Layouts/EldeRex" "$site/_layouts/15/"
+cp "$here/stubs/SharePoint/sp.ui.dialog.js" "$site/_layouts/"
 # On SharePoint, the part finds its template files and licence file beside the _layouts folder. Mono maps
 # "~\_layouts" to "<site>/\_layouts", so the part opens "<site>/\Images\EldeRex\X.txt" and
 # "<site>/\Features\EldeRex\License.txt": on Linux, one file name each. Link those names to the site's files.

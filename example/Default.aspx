@@ -49,6 +49,7 @@
 <html>
 <head runat="server">
     <title>Team Members</title>
+    <script src="/_layouts/sp.ui.dialog.js"></script>
 </head>
 <body>
     <form id="Form" runat="server">

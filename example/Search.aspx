@@ -4,6 +4,7 @@
 <html>
 <head runat="server">
     <title>People Search</title>
+    <script src="/_layouts/sp.ui.dialog.js"></script>
 </head>
 <body>
     <form id="Form" runat="server">

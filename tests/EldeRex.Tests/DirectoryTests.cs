@@ -83,6 +83,19 @@ namespace EldeRex.Tests
         }
 
         [Fact]
+        public void PopupOpensTheMembersDetailsPage()
+        {
+            string page = site.Get("Default.aspx?" + Q("template", "{PreferredName} {AccountName/popup}", "group", "!contoso\\bob;!contoso\\dave"));
+            Assert.Contains("<script src=\"/_layouts/sp.ui.dialog.js\"></script>", page);
+            Assert.Contains("SP.UI.ModalDialog", site.Get("_layouts/sp.ui.dialog.js"));
+            Assert.Equal(new[] { "bob", "dave" }.Select(n => "_layouts/15/EldeRex/AEUserDetails.aspx?username=CONTOSO\\" + n + "&template=Template.txt"), DetailLinks(page));
+
+            string details = site.Get(DetailLinks(page)[1]);
+            Assert.Contains("<b>Dave Weber</b><br>Developer<br>Engineering<br><a class=AETMmail href='mailto:dave@contoso.example'>dave@contoso.example</a><br>+41 44 555 02 02<br>Manager: Carol&nbsp;Brunner", details);
+            Assert.Equal(2, details.Split(new[] { "class=AETMcell" }, 0).Length);
+        }
+
+        [Fact]
         public void SortByLastNameDescending()
         {
             Assert.Equal(new[] { "dave", "irene", "grace", "alice", "erin", "frank" },

@@ -106,13 +106,15 @@ namespace EldeRex.Tests
         [Fact]
         public void SharePoint2010Mode()
         {
-            string q = "Default.aspx?" + Q("template", "{WorkEmail/icon}[{PictureURL}]{Presence}", "group", "!contoso\\dave");
+            string q = "Default.aspx?" + Q("template", "{WorkEmail/icon}[{PictureURL}]{Presence}{AccountName/popup}", "group", "!contoso\\dave");
             string page = sites.Sp2010.Get(q, Firefox);
             Assert.Contains("<meta http-equiv=\"X-UA-Compatible\" content=\"IE=10\"", page);
             Assert.Contains("<img src='/_layouts/images/EldeRex/email.gif'", page);
             Assert.Contains("[/WebResource.axd?d=", page);
             Assert.Contains("src=\"/_layouts/images/imnhdr.gif\" onload=\"IMNRC('dave@contoso.example')\"", page);
             Assert.DoesNotContain("X-UA-Compatible", sites.Sp2010.Get(q, Chrome));
+            Assert.Equal(new[] { "_layouts/EldeRex/AEUserDetails.aspx?username=CONTOSO\\dave&template=Template.txt" }, DetailLinks(page));
+            Assert.Contains("<b>Dave Weber</b>", sites.Sp2010.Get(DetailLinks(page)[0]));
         }
     }
 }

@@ -68,7 +68,7 @@ namespace EldeRex.Tests
             foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             {
                 string rel = f.Substring(from.Length + 1);
-                if (rel.StartsWith("bin/") || rel.StartsWith("\\") || rel.StartsWith("Images/") && from.EndsWith("example")) continue; // run.sh's
+                if (rel.StartsWith("bin/") || rel.StartsWith("\\") || (rel.StartsWith("Images/") || rel.StartsWith("_layouts/")) && from.EndsWith("example")) continue; // run.sh's
                 if (rel == "App_Data/Personalization.txt") continue; // the example's own
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(to, rel)));
                 File.Copy(f, Path.Combine(to, rel));
@@ -142,6 +142,14 @@ namespace EldeRex.Tests
             List<string> names = new List<string>();
             foreach (Match m in Regex.Matches(page, @"\(CONTOSO\\(\w+)\)")) names.Add(m.Groups[1].Value);
             return names;
+        }
+
+        // The site paths that a page's {AccountName/popup} links open in the dialog, in page order.
+        public static List<string> DetailLinks(string page)
+        {
+            List<string> links = new List<string>();
+            foreach (Match m in Regex.Matches(page, @"showModalDialog\(\{url:'http://[^/]*/([^']*)'")) links.Add(m.Groups[1].Value.Replace("\\\\", "\\"));
+            return links;
         }
 
         public void Dispose()
