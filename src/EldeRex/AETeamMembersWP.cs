@@ -519,7 +519,7 @@ namespace EldeRex
                         groupCacheEnabled = (optVal == "1");
                         break;
                     case "headercss":
-                        headerCss = optVal;
+                        headerCss = HttpUtility.HtmlAttributeEncode(optVal);
                         break;
                     case "htmlcache":
                         htmlCacheEnabled = (optVal == "1");
@@ -544,29 +544,29 @@ namespace EldeRex
                         pagerStyle = "text-decoration:none;" + optVal;
                         break;
                     case "pagertextstyle":
-                        pagerTextStyle = optVal;
+                        pagerTextStyle = HttpUtility.HtmlAttributeEncode(optVal);
                         break;
                     case "pagerbottom":
                         pagerBottom = (optVal == "1");
                         break;
                     case "photopath":
-                        AESDImagePath = optVal;
+                        AESDImagePath = HttpUtility.HtmlAttributeEncode(optVal);
                         break;
                     case "userphoto":
                         userPhotoProxy = (optVal == "1");
                         break;
                     case "detailtemplate":
-                        detailTemplate = optVal;
+                        detailTemplate = HttpUtility.UrlEncode(optVal);
                         break;
                     case "detaillink":
-                        detailLink = optVal;
+                        detailLink = HttpUtility.HtmlEncode(optVal);
                         break;
                     case "popuptitle":
-                        detailPopupTitle = optVal;
+                        detailPopupTitle = HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(optVal));
                         break;
 
                     case "popupsize":
-                        popupDimensions = "," + optVal; // width, height
+                        popupDimensions = "," + Regex.Replace(optVal, "[^\\w:, ]", ""); // width, height
                         break;
                     case "toprow":
                         topLevelItems = int.Parse(optVal);
@@ -575,13 +575,13 @@ namespace EldeRex
                         secondLevelItems = int.Parse(optVal);
                         break;
                     case "nextrowcss":
-                        secondRowCss = optVal;
+                        secondRowCss = HttpUtility.HtmlAttributeEncode(optVal);
                         break;
                     case "trace":
                         trace = (optVal == "1");
                         break;
                     case "css":
-                        cssStyle = optVal;
+                        cssStyle = optVal.Replace("<", "\\3C ");
                         break;
                     default:
                         break;
@@ -889,7 +889,7 @@ namespace EldeRex
 
             if (System.Web.HttpContext.Current.Request.QueryString["template"] != null)
             {
-                template = System.Web.HttpContext.Current.Request.QueryString["template"];
+                template = HttpUtility.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString["template"]);
             }
 
             string mypage = "/_layouts/EldeRex/AEUserDetails.aspx?username=[AccountName]&template=" + detailTemplate;
@@ -935,7 +935,7 @@ namespace EldeRex
 
                 if (trace) dmp += "<li>TemplatePath=" + myPath;
 
-                if (File.Exists(myPath))
+                if (Path.GetFullPath(myPath).StartsWith(Path.GetFullPath(Folder)) && File.Exists(myPath))
                 {
                     template = "";
 
@@ -963,19 +963,19 @@ namespace EldeRex
             else if (isTile)
             {
 
-                string bgc = System.Web.HttpContext.Current.Request.QueryString["bgc"];
+                string bgc = HttpUtility.HtmlAttributeEncode(System.Web.HttpContext.Current.Request.QueryString["bgc"]);
 
                 string fcolor = "#444";
                 if (System.Web.HttpContext.Current.Request.QueryString["color"] != null)
                 {
-                    fcolor = System.Web.HttpContext.Current.Request.QueryString["color"];
+                    fcolor = HttpUtility.HtmlAttributeEncode(System.Web.HttpContext.Current.Request.QueryString["color"]);
                 }
 
                 string mytemplate = "{Photo}<span class=AETMname style='text-transform:uppercase;font:13px Segoe UI'>{FirstName} {LastName}</span><br>{Department}<br>{WorkEmail/icon}&nbsp;&nbsp;{WorkPhone}";
 
                 if (System.Web.HttpContext.Current.Request.QueryString["template"] != null)
                 {
-                    mytemplate = System.Web.HttpContext.Current.Request.QueryString["template"];
+                    mytemplate = template;
                 }
 
 
@@ -1527,7 +1527,7 @@ namespace EldeRex
                                                             {
                                                                 if (trace) dmp += "<li>AD Group (elevated)=" + m.DisplayName + "; " + m.LoginName;
 
-                                                                GroupMemberNames.Add(m.LoginName.ToLower());
+                                                                GroupMemberNames.Add((suppressDomain ? m.LoginName.Substring(m.LoginName.IndexOf("\\") + 1) : m.LoginName).ToLower());
                                                             }
                                                         }
                                                     }
@@ -1797,6 +1797,8 @@ namespace EldeRex
 
 
                         context = SPServiceContext.GetContext(mysite);
+
+                        if (_SiteName.ToLower() != "current") mysite.Dispose();
                     }
                     else
                     {
@@ -1862,6 +1864,8 @@ namespace EldeRex
                         string uproCacheKey = "AEupman" + uniqueWebpartID;
 
                         if (cacheSetting == "1") uproCacheKey = "AESDGlobalCache";
+
+                        if (searchBox || !string.IsNullOrEmpty(profileSearch)) uproCacheKey += "/search=" + (searchBox ? tbox.Text : profileSearch);
 
                         ArrayList upCol = new ArrayList();
 
@@ -1979,7 +1983,7 @@ namespace EldeRex
                             if (!string.IsNullOrEmpty(groupFilter) && !getMemberProfiles && up["AccountName"].Value != null)
                             {
                                 // security trimming
-                               if (suppressDomain && usesADFind != false)
+                               if (suppressDomain)
                                 {
                                     // fix admin etc
 
@@ -2872,7 +2876,7 @@ namespace EldeRex
 
             if (isSPFx)
             {
-                string myIfr = System.Web.HttpContext.Current.Request.QueryString["ifr"];
+                string myIfr = HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Request.QueryString["ifr"]);
 
                 string s = "<script type=\"text/javascript\">\n";
                 s += "window.onload=function() {window.parent.document.getElementById('AEIF_" + myIfr + "').height=document.getElementById('" + this.ClientID + "').scrollHeight};\n";
@@ -2886,8 +2890,9 @@ namespace EldeRex
             }
 
 
-            if (trace)
+            if (trace && SPContext.Current.Web.UserIsSiteAdmin)
             {
+                dmp = HttpUtility.HtmlEncode(dmp).Replace("&lt;li&gt;", "<li>").Replace("&lt;br&gt;", "<br>").Replace("&lt;b&gt;", "<b>").Replace("&lt;/b&gt;", "</b>");
                 writer.Write("<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em;clear:both'>" + dmp + "</ul>");
             }
         }

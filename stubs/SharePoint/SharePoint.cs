@@ -111,6 +111,12 @@ namespace Microsoft.SharePoint
             get { return new SPGroupCollection(this); }
         }
 
+        // Whether the signed-in user is one of the site users that the data file marks siteAdmin="true".
+        public bool UserIsSiteAdmin
+        {
+            get { return SiteUsers.Any(u => u.IsSiteAdmin && FarmData.Same(u.LoginName, HttpContext.Current.User.Identity.Name)); }
+        }
+
         public void Dispose()
         {
         }
@@ -123,6 +129,7 @@ namespace Microsoft.SharePoint
             LoginName = FarmData.Get(user, "login");
             Name = FarmData.Get(user, "name");
             IsDomainGroup = FarmData.Get(user, "domainGroup") == "true";
+            IsSiteAdmin = FarmData.Get(user, "siteAdmin") == "true";
         }
 
         public string LoginName { get; private set; }
@@ -130,6 +137,8 @@ namespace Microsoft.SharePoint
         public string Name { get; private set; }
 
         public bool IsDomainGroup { get; private set; }
+
+        public bool IsSiteAdmin { get; private set; }
     }
 
     public class SPUserCollection : List<SPUser>

@@ -8,10 +8,12 @@ namespace EldeRex.Tests
     [Collection("site")]
     public class DirectoryTests
     {
+        readonly Sites sites;
         readonly Site site;
 
         public DirectoryTests(Sites sites)
         {
+            this.sites = sites;
             site = sites.Main;
         }
 
@@ -45,6 +47,8 @@ namespace EldeRex.Tests
             Assert.Contains("sip='alice@contoso.example'", alice);
             Assert.Contains("|Reports to Alice&nbsp;Meyer|", page); // Bob
             Assert.Equal(2, page.Split(new[] { "<tr>" }, 0).Length - 1);
+
+            Assert.Contains(">&lt;i&gt;Bob Fischer&lt;/i&gt;<", site.Get("Default.aspx?" + Q("template", "<i>{PreferredName}</i>", "group", "!contoso\\bob")));
         }
 
         [Fact]
@@ -72,6 +76,11 @@ namespace EldeRex.Tests
             Assert.Contains("@<h2>Raw</h2>", page);
             Assert.Contains("<h3>Custom</h3>", page);
             Assert.DoesNotContain("!<h3>", page);
+
+            page = site.Get("Parts.aspx?" + Q("template", "{AccountName/popup}", "options", "headercss=font-family:'Segoe UI'|popuptitle=Bob's details|css=.Foot:after{content:'<'}"));
+            Assert.Contains("<p class=AETMheader style='margin-top:2px; margin-bottom:3px;font-family:&#39;Segoe UI&#39;'>", page);
+            Assert.Contains("title:'Bob\\u0027s details'})", page);
+            Assert.Contains("{content:'\\3C '}</style>", page);
         }
 
         [Fact]
@@ -111,17 +120,21 @@ namespace EldeRex.Tests
             Assert.Contains("<span class=Card>(CONTOSO\\erin) Sales</span>", page);
 
             Assert.Contains("Template File not found: " + site.Dir + "/\\Images\\EldeRex\\Missing.txt", site.Get("Default.aspx?template=Missing.txt"));
+            Assert.Contains("Template File not found: ", site.Get("Default.aspx?" + Q("template", "/../Images/EldeRex/Card.txt"))); // outside the folder
         }
 
         [Fact]
         public void OptionsTraceAndSwitches()
         {
-            string page = site.Get("Default.aspx?" + Q("template", "({AccountName}){Presence}", "options", "maxitems=2|wpclass=Wide|css=.Wide{color:red}", "AEtrace", "99", "aepresence", "0"));
+            string q = "Default.aspx?" + Q("template", "({AccountName}){Presence}", "options", "maxitems=2|wpclass=Wide|css=.Wide{color:red}", "AEtrace", "99", "aepresence", "0", "filter", "[SPS-HireDate] < {today}");
+            string page = site.Get(q);
             Assert.Equal(new[] { "henry", "carol" }, Accounts(page));
             Assert.Contains("<div id=\"TeamMembers\" class=\"Wide\">", page);
             Assert.Contains("<style>.AETMcell {padding-bottom:5px} .Wide{color:red}</style>", page);
             Assert.DoesNotContain("ms-imnSpan", page);
             Assert.Contains("<li>Option maxitems=2<li>Option wpclass=Wide", page);
+            Assert.Contains("<li>Property Filter=[SPS-HireDate] &lt; #", page);
+            Assert.DoesNotContain("<li>Option", sites.Visitor.Get(q)); // not a site administrator
 
             Assert.Matches("<div id=\"TeamMembers\">\\s*</div>", site.Get("Default.aspx?AEdisabled=1"));
             Assert.Matches("<div id=\"Disabled\">\\s*</div>", site.Get("Parts.aspx"));

@@ -65,6 +65,8 @@ namespace EldeRex.Tests
             Assert.Equal(new[] { "carol", "frank", "grace", "irene", "dave" }, List("group", "@CONTOSO\\Engineering"));
             Assert.Equal(new[] { "carol", "frank", "grace", "irene", "dave" }, List("group", "@{ad}", "ad", "CONTOSO\\Engineering/siteusers"));
             Assert.Equal(new[] { "frank", "alice", "grace" }, List("group", "@@CONTOSO\\Testers|contoso\\alice"));
+            Assert.Equal(new[] { "carol", "frank", "grace", "irene", "dave" }, List("group", "@CONTOSO\\Engineering/suppressdomain"));
+            Assert.Equal(new[] { "frank", "grace" }, List("group", "@@CONTOSO\\Testers/suppressdomain"));
         }
 
         [Fact]
@@ -79,6 +81,8 @@ namespace EldeRex.Tests
             string[] engineering = { "carol", "frank", "grace", "irene", "dave" };
             Assert.Equal(engineering, List("group", "$CONTOSO\\Engineering"));
             Assert.Equal(engineering, List("group", "$CONTOSO\\Engineering/suppressdomain"));
+            List("group", "$CONTOSO\\Engineering/ADFS", "cache", "5");
+            Assert.Equal(engineering, List("group", "$CONTOSO\\Engineering/ADFS", "cache", "5")); // from the group cache
             Assert.Contains("No users found", site.Get("Default.aspx?" + Q("template", "({AccountName})", "group", "$CONTOSO\\Nobody")));
         }
     }

@@ -23,6 +23,7 @@ namespace EldeRex.Tests
         {
             string page = site.Get("Default.aspx?" + Q("wp", "1", "tile", "T1", "bgc", "#eef", "color", "#333"));
             Assert.Contains("<table border=0 style='background:#eef;width:100%'>", page);
+            Assert.Contains("style='background:url(&#39;/bg.png&#39;);width:100%'>", site.Get("Default.aspx?" + Q("wp", "1", "tile", "T1", "bgc", "url('/bg.png')")));
             Assert.Contains("style='font:12px Segoe UI;color:#333;padding:3px'><span class=AETMname style='text-transform:uppercase;font:13px Segoe UI'>Henry Baumann</span><br>Sales<br>", page);
             Assert.Contains("<font color=#c00>Evaluation Version</font>", page);
 
@@ -36,6 +37,7 @@ namespace EldeRex.Tests
         {
             Assert.Contains("window.parent.document.getElementById('AEIF_F7').height=document.getElementById('TeamMembers').scrollHeight",
                 site.Get("Default.aspx?ifr=F7"));
+            Assert.Contains("getElementById('AEIF_F\\u00278')", site.Get("Default.aspx?" + Q("ifr", "F'8")));
         }
 
         [Fact]
@@ -88,7 +90,7 @@ namespace EldeRex.Tests
         public void ProviderHandsOnTheSelectedMember()
         {
             Assert.Contains("Filter consumer received Team Members Filter Value: contoso\\bob</p>", site.Get("Default.aspx?accountname=contoso%5Cbob"));
-            Assert.Contains("?accountname=CONTOSO%5Chenry'>", site.Get("Default.aspx?" + Q("template", "<a href='[xmit]'>{PreferredName}</a>")));
+            Assert.Contains("?accountname=CONTOSO%5Chenry'>", site.Get("Default.aspx?template=Xmit.txt"));
         }
 
         [Fact]

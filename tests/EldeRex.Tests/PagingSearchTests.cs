@@ -69,6 +69,9 @@ namespace EldeRex.Tests
             Assert.Contains("value=\"Testing\"", page);
             Assert.Contains("<b>Frank Huber</b>", page);
             Assert.Equal(new[] { "frank" }, Accounts(site.Get("Default.aspx?" + Q("template", "({AccountName})", "aesearch", "Testing"))));
+
+            Accounts(site.Get("Default.aspx?" + Q("template", "({AccountName})", "aesearch", "Testing", "cache", "5")));
+            Assert.Equal(new[] { "jack", "erin" }, Accounts(site.Get("Default.aspx?" + Q("template", "({AccountName})", "aesearch", "Geneva", "cache", "5"))));
         }
     }
 }

@@ -21,7 +21,7 @@ namespace EldeRex.Tests
         readonly int port;
         public readonly string Dir;
 
-        public Site(string farmVersion)
+        public Site(string farmVersion, string user = null)
         {
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "run.sh"))) repo = Path.GetDirectoryName(repo);
@@ -31,6 +31,7 @@ namespace EldeRex.Tests
             Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SiteFiles"), Dir);
             string data = Path.Combine(Dir, "App_Data", "SharePoint.xml");
             File.WriteAllText(data, Regex.Replace(File.ReadAllText(data), "<farm version=\"[^\"]*\"", "<farm version=\"" + farmVersion + "\""));
+            if (user != null) File.WriteAllText(data, Regex.Replace(File.ReadAllText(data), " user=\"[^\"]*\"", " user=\"" + user + "\""));
 
             port = FreePort();
             server = Process.Start(new ProcessStartInfo("bash", Path.Combine(repo, "run.sh") + " " + port + " " + Dir)
@@ -160,20 +161,25 @@ namespace EldeRex.Tests
         }
     }
 
-    // The example site at SharePoint 2013, and a copy whose farm is SharePoint 2010, each started once.
+    // The example site at SharePoint 2013, a copy whose farm is SharePoint 2010, and one whose signed-in user is no site
+    // administrator, each started once.
     public sealed class Sites : IDisposable
     {
         readonly Lazy<Site> main = new Lazy<Site>(() => new Site("15.0.4569.1000"));
         readonly Lazy<Site> sp2010 = new Lazy<Site>(() => new Site("14.0.7015.1000"));
+        readonly Lazy<Site> visitor = new Lazy<Site>(() => new Site("15.0.4569.1000", "i:0#.w|contoso\\bob"));
 
         public Site Main => main.Value;
 
         public Site Sp2010 => sp2010.Value;
 
+        public Site Visitor => visitor.Value;
+
         public void Dispose()
         {
             if (main.IsValueCreated) main.Value.Dispose();
             if (sp2010.IsValueCreated) sp2010.Value.Dispose();
+            if (visitor.IsValueCreated) visitor.Value.Dispose();
         }
     }
 
