@@ -30,8 +30,9 @@ namespace EldeRex.Tests
             Copy(Path.Combine(repo, "example"), Dir);
             Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SiteFiles"), Dir);
             string data = Path.Combine(Dir, "App_Data", "SharePoint.xml");
-            File.WriteAllText(data, Regex.Replace(File.ReadAllText(data), "<farm version=\"[^\"]*\"", "<farm version=\"" + farmVersion + "\""));
-            if (user != null) File.WriteAllText(data, Regex.Replace(File.ReadAllText(data), " user=\"[^\"]*\"", " user=\"" + user + "\""));
+            string xml = Regex.Replace(File.ReadAllText(data), "<farm version=\"[^\"]*\"", "<farm version=\"" + farmVersion + "\"");
+            if (user != null) xml = Regex.Replace(xml, " user=\"[^\"]*\"", " user=\"" + user + "\"");
+            File.WriteAllText(data, xml);
 
             port = FreePort();
             server = Process.Start(new ProcessStartInfo("bash", Path.Combine(repo, "run.sh") + " " + port + " " + Dir)
