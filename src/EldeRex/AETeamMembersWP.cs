@@ -1432,8 +1432,6 @@ namespace EldeRex
                     if (System.Web.HttpContext.Current.Cache[cacheKey] == null || cacheDuration == 0 || !groupCacheEnabled) // not in context cache
                     {
 
-                        SPSecurity.CodeToRunElevated elevatedCode = null;
-
                         Microsoft.SharePoint.SPWeb myWeb = SPContext.Current.Web;
                         {
                             // Resolve AD Groups
@@ -1635,67 +1633,63 @@ namespace EldeRex
                                 // resolve "normal" groups
                                if (elevated)
                                 {
-                                    if (elevatedCode == null)
+                                    SPSecurity.RunWithElevatedPrivileges(delegate()
                                     {
-                                        elevatedCode = new SPSecurity.CodeToRunElevated(delegate()
+                                        using (SPSite mySite = new Microsoft.SharePoint.SPSite(myWeb.Site.Url))
                                         {
-                                            using (SPSite mySite = new Microsoft.SharePoint.SPSite(myWeb.Site.Url))
+                                            try
                                             {
-                                                try
+                                                string[] myGroupArray = groupFilter.Split(';');
+                                                for (int i1 = 0; i1 < myGroupArray.Length; i1++)
                                                 {
-                                                    string[] myGroupArray = groupFilter.Split(';');
-                                                    for (int i1 = 0; i1 < myGroupArray.Length; i1++)
+                                                    string gf = myGroupArray[i1];
+
+                                                    if (trace) dmp += "<li>resolving group (elevated):" + gf;
+
+
+                                                    SPWeb Web = null;
+
+
+
+                                                    if (gf.EndsWith("/local"))
                                                     {
-                                                        string gf = myGroupArray[i1];
+                                                        gf = gf.Replace("/local", "");
+                                                        Web = mySite.OpenWeb(SPContext.Current.Web.ID);
+                                                    }
+                                                    else
+                                                    {
+                                                        Web = mySite.RootWeb;
+                                                    }
 
-                                                        if (trace) dmp += "<li>resolving group (elevated):" + gf;
 
 
-                                                        SPWeb Web = null;
+                                                    SPGroup MyGroup = Web.Groups[gf];
 
 
+                                                    foreach (SPUser u in MyGroup.Users)
+                                                    {
 
-                                                        if (gf.EndsWith("/local"))
+                                                        string LoginName = u.LoginName;
+                                                        if (trace) dmp += "<li>-" + u.Name + "; " + LoginName;
+
+                                                        if (LoginName.Contains("w|"))
                                                         {
-                                                            gf = gf.Replace("/local", "");
-                                                            Web = mySite.OpenWeb(SPContext.Current.Web.ID);
-                                                        }
-                                                        else
-                                                        {
-                                                            Web = mySite.RootWeb;
+                                                            int j2 = LoginName.LastIndexOf("w|");
+                                                            LoginName = LoginName.Substring(j2 + 2);
                                                         }
 
+                                                        GroupMemberNames.Add(LoginName.ToLower());
 
-
-                                                        SPGroup MyGroup = Web.Groups[gf];
-
-
-                                                        foreach (SPUser u in MyGroup.Users)
-                                                        {
-
-                                                            string LoginName = u.LoginName;
-                                                            if (trace) dmp += "<li>-" + u.Name + "; " + LoginName;
-
-                                                            if (LoginName.Contains("w|"))
-                                                            {
-                                                                int j2 = LoginName.LastIndexOf("w|");
-                                                                LoginName = LoginName.Substring(j2 + 2);
-                                                            }
-
-                                                            GroupMemberNames.Add(LoginName.ToLower());
-
-                                                        }
                                                     }
                                                 }
-                                                catch (Exception e99)
-                                                {
-                                                    lit += "<br><span style='white-space:nowrap;color:red'>Group Filter Error:</span> " + e99.Message;
-                                                    return;
-                                                }
                                             }
-                                        });
-                                    }
-                                    SPSecurity.RunWithElevatedPrivileges(elevatedCode);
+                                            catch (Exception e99)
+                                            {
+                                                lit += "<br><span style='white-space:nowrap;color:red'>Group Filter Error:</span> " + e99.Message;
+                                                return;
+                                            }
+                                        }
+                                    });
                                 }
                                 else
                                 {
