@@ -877,8 +877,6 @@ namespace EldeRex
 
         protected override void OnPreRender(EventArgs e)
         {
-            DataRow myRow;
-
             if (isDisabled || htmlCacheActive) return;
 
             if (aeTrace > 1 && aeTrace < 50) return;
@@ -1376,7 +1374,6 @@ namespace EldeRex
             }
 
             bool suppressDomain = false;
-            bool usesADFind = false;
 
             if (!string.IsNullOrEmpty(groupFilter))
             {
@@ -1563,7 +1560,6 @@ namespace EldeRex
                             }
                             else if (groupFilter.StartsWith("$"))
                             {
-                                usesADFind = true;
                                 string[] myGroupArray = groupFilter.Substring(1).Split(';');
                                 for (int i1 = 0; i1 < myGroupArray.Length; i1++)
                                 {
@@ -1936,7 +1932,7 @@ namespace EldeRex
 
                                 while (userProfileEnumerator.MoveNext())
                                 {
-                                    upCol.Add((UserProfile)userProfileEnumerator.Current);
+                                    upCol.Add(userProfileEnumerator.Current);
                                 }
                             }
 
@@ -2043,7 +2039,7 @@ namespace EldeRex
 
                             if (addRow)
                             {
-                                myRow = myTable.NewRow();
+                                DataRow myRow = myTable.NewRow();
 
                                 for (int i1 = 0; i1 < columns.Length; i1++)
                                 {
@@ -2238,7 +2234,7 @@ namespace EldeRex
 
                             if (myQueryProp == "accountname" && string.IsNullOrEmpty(myValue))
                             {
-                                myValue = System.Web.HttpContext.Current.User.Identity.Name.ToString();
+                                myValue = System.Web.HttpContext.Current.User.Identity.Name;
 
                                 if (myValue.Contains("w|"))
                                 {
@@ -2620,7 +2616,7 @@ namespace EldeRex
                                                 foreach (Match ItemMatch in Regex.Matches(replaceStr, newRegexp.Substring(1)))
                                                 {
                                                     dmp += "|" + ItemMatch.Value;
-                                                    replaceStr = replaceStr.Replace(replaceStr, ItemMatch.Value);
+                                                    replaceStr = ItemMatch.Value;
                                                     break;
                                                 }
                                             }
