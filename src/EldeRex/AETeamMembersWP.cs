@@ -49,7 +49,7 @@ namespace EldeRex
         private bool useClaims = false;
         public static string licenseInfo = "";
         string AESDImagePath = "";
-        int teamDirectoryInstanceCounter = 0;
+        int teamDirectoryInstanceID = 0;
         bool isDisabled = false;
         ArrayList GroupMemberNames = new System.Collections.ArrayList();
         string propertyFilter = "";
@@ -89,7 +89,7 @@ namespace EldeRex
         string pagerStyle = "font:bold 12pt Consolas;text-decoration:none";
         string pagerTextStyle = "";
 
-        HiddenField tboxPageNbr;
+        HiddenField hiddenPageNbr;
         bool pagerBottom = false;
         int totalItemCount = 0;
         bool userPhotoProxy = false;
@@ -415,25 +415,25 @@ namespace EldeRex
 
         private void PagerPrev_Click(object sender, EventArgs e)
         {
-            if (!string.IsNullOrEmpty(tboxPageNbr.Value))
+            if (!string.IsNullOrEmpty(hiddenPageNbr.Value))
             {
-                pageNbr = int.Parse(tboxPageNbr.Value);
+                pageNbr = int.Parse(hiddenPageNbr.Value);
             }
             if (pageNbr > 0)
             {
                 pageNbr -= 1;
-                tboxPageNbr.Value = pageNbr.ToString();
+                hiddenPageNbr.Value = pageNbr.ToString();
             }
         }
 
         private void PagerNext_Click(object sender, EventArgs e)
         {
-            if (!string.IsNullOrEmpty(tboxPageNbr.Value))
+            if (!string.IsNullOrEmpty(hiddenPageNbr.Value))
             {
-                pageNbr = int.Parse(tboxPageNbr.Value);
+                pageNbr = int.Parse(hiddenPageNbr.Value);
             }
                 pageNbr += 1;
-                tboxPageNbr.Value = pageNbr.ToString();
+                hiddenPageNbr.Value = pageNbr.ToString();
 
         }
 
@@ -618,11 +618,11 @@ namespace EldeRex
 
             if (trace) dmp += "<li>Webpart ID=" + uniqueWebpartID;
 
-            string Tmp = System.Configuration.ConfigurationSettings.AppSettings["AETM_CacheDuration"];
+            string appSetting = System.Configuration.ConfigurationSettings.AppSettings["AETM_CacheDuration"];
 
-            if (!string.IsNullOrEmpty(Tmp))
+            if (!string.IsNullOrEmpty(appSetting))
             {
-                cacheDuration = int.Parse(Tmp);
+                cacheDuration = int.Parse(appSetting);
             }
             else
             {
@@ -654,9 +654,9 @@ namespace EldeRex
             }
 
             System.Random rdm = new System.Random(System.Guid.NewGuid().GetHashCode());
-            teamDirectoryInstanceCounter = rdm.Next(999999);
+            teamDirectoryInstanceID = rdm.Next(999999);
 
-            if (trace) dmp += "<li>Instance=" + teamDirectoryInstanceCounter;
+            if (trace) dmp += "<li>Instance=" + teamDirectoryInstanceID;
 
             SPVersion = SPFarm.Local.BuildVersion.Major;
             SPBuild = SPFarm.Local.BuildVersion.Build;
@@ -664,8 +664,8 @@ namespace EldeRex
             if (trace) dmp += "<li>SP Version=" + SPVersion + "|Build=" + SPBuild;
 
 
-            Tmp = System.Configuration.ConfigurationSettings.AppSettings["AESD_Presence"];
-            if (Tmp =="0" || System.Web.HttpContext.Current.Request.QueryString["aepresence"] =="0")
+            appSetting = System.Configuration.ConfigurationSettings.AppSettings["AESD_Presence"];
+            if (appSetting =="0" || System.Web.HttpContext.Current.Request.QueryString["aepresence"] =="0")
             {
                 presenceEnabled = false;
             }
@@ -765,9 +765,9 @@ namespace EldeRex
                 this.Controls.Add(next);
                 this.Controls.Add(new LiteralControl("</p>"));
 
-                tboxPageNbr = new HiddenField();
-                tboxPageNbr.EnableViewState = true;
-                this.Controls.Add(tboxPageNbr);
+                hiddenPageNbr = new HiddenField();
+                hiddenPageNbr.EnableViewState = true;
+                this.Controls.Add(hiddenPageNbr);
 
             }
         }
@@ -853,23 +853,23 @@ namespace EldeRex
                     }
                     else
                     {
-                        string as1 = m.LoginName;
+                        string memberLogin = m.LoginName;
 
-                        if (trace) dmp += "<br> - group user (" + groupName + ")=" + as1;
+                        if (trace) dmp += "<br> - group user (" + groupName + ")=" + memberLogin;
 
-                        if (as1.Contains("w|"))
+                        if (memberLogin.Contains("w|"))
                         {
-                            int j2 = as1.LastIndexOf("w|");
-                            as1 = as1.Substring(j2 + 2);
+                            int j2 = memberLogin.LastIndexOf("w|");
+                            memberLogin = memberLogin.Substring(j2 + 2);
                         }
 
                         if (suppressDomain)
                         {
-                            int j2 = as1.IndexOf("\\");
-                            if (j2 > 0) as1 = as1.Substring(j2 + 1);
+                            int j2 = memberLogin.IndexOf("\\");
+                            if (j2 > 0) memberLogin = memberLogin.Substring(j2 + 1);
                         }
 
-                        GroupMemberNames.Add(as1.ToLower());
+                        GroupMemberNames.Add(memberLogin.ToLower());
                     }
                 }
             
@@ -1020,8 +1020,8 @@ namespace EldeRex
                 if (trace) dmp += "<li>wpEditor=" + isEditMode;
 
             }
-            catch (Exception ieDisplayMode)
-            { lit += "<br>Web Part Manager:" + ieDisplayMode.Message; }
+            catch (Exception eWebPartManager)
+            { lit += "<br>Web Part Manager:" + eWebPartManager.Message; }
 
             if (InstallDate == DateTime.MinValue)
             {
@@ -1210,24 +1210,24 @@ namespace EldeRex
 
             // Get Columns
 
-            string Columns = template;
+            string remainingTemplate = template;
             string myColumns = "AccountName";
             bool gotPic = false;
 
             int k5 = -1;
             do
             {
-                k5 = Columns.IndexOf("{");
+                k5 = remainingTemplate.IndexOf("{");
 
                 if (k5 >= 0)
                 {
-                    int k6 = Columns.IndexOf("}", k5 + 1);
+                    int k6 = remainingTemplate.IndexOf("}", k5 + 1);
 
                     if (k6 <= 0) break;
 
-                    string ThisColumn = Columns.Substring(k5 + 1, k6 - k5 - 1);
+                    string ThisColumn = remainingTemplate.Substring(k5 + 1, k6 - k5 - 1);
 
-                    Columns = Columns.Replace("{" + ThisColumn + "}", "");
+                    remainingTemplate = remainingTemplate.Replace("{" + ThisColumn + "}", "");
 
                     if (myColumns != "") myColumns += ";";
 
@@ -1826,15 +1826,15 @@ namespace EldeRex
                         if (trace) dmp += "<li>Host URL=" + mySiteUrl;
 
 
-                        string myString = "";
+                        string propertyName = "";
                         try
                         {
                             for (int i = 0; i < columns.Length; i++)
                             {
-                                myString = columns[i];
-                                if (myString == "Presence") myString = "WorkEmail";
+                                propertyName = columns[i];
+                                if (propertyName == "Presence") propertyName = "WorkEmail";
 
-                                ColumnNames.Add(upman.Properties.GetPropertyByName(myString).DisplayName);
+                                ColumnNames.Add(upman.Properties.GetPropertyByName(propertyName).DisplayName);
                             }
                         }
                         catch (Exception e3)
@@ -1842,14 +1842,14 @@ namespace EldeRex
                             if (HttpContext.Current == null && saveContext != null)
                             { HttpContext.Current = saveContext; }
 
-                            lit += "<br>User Profile Property Error for <b>" + myString + "</b>: " + e3.Message;
+                            lit += "<br>User Profile Property Error for <b>" + propertyName + "</b>: " + e3.Message;
                             errCode = 1;
                             return;
                         }
 
                         // pick up all user profiles now
 
-                        int i2 = 0;
+                        int profileCount = 0;
 
                         string uproCacheKey = "AEupman" + uniqueWebpartID;
 
@@ -1954,7 +1954,7 @@ namespace EldeRex
 
                         foreach (UserProfile up in upCol)
                         {
-                            i2++;
+                            profileCount++;
 
                             bool addRow = true;
 
@@ -1979,7 +1979,7 @@ namespace EldeRex
 
                                     string Account = up["AccountName"].ToString().ToLower();
 
-                                    if (!string.IsNullOrEmpty(testUser) && i2 == 1)
+                                    if (!string.IsNullOrEmpty(testUser) && profileCount == 1)
                                     {
                                         Account = testUser.Replace("¦", "|");
                                     }
@@ -2078,7 +2078,7 @@ namespace EldeRex
 
                         HttpContext.Current = saveContext;
 
-                        if (i2 == 0)
+                        if (profileCount == 0)
                         {
                             if (searchBox)
                             {
@@ -2282,15 +2282,15 @@ namespace EldeRex
                 cellWidth = " width=" + (100 / nbrColumns) + "%";
             }
 
-            int jx1 = 0;
+            int presenceNbr = 0;
 
             string origin = SPContext.Current.Site.RootWeb.Url;
 
             if (trace) dmp += "<li>Site Collection URL=" + origin;
 
 
-            int jImage = 0;
-            int jb2 = 0;
+            int pageItemNbr = 0;
+            int itemNbr = 0;
             int itemMax = 9999;
             if (maxItems > 0) itemMax = maxItems;
 
@@ -2304,20 +2304,20 @@ namespace EldeRex
             {
                 if (paging)
                 {
-                    if (trace) dmp += "<li>paging check=" + jb2 + "/" + pageNbr + "/" + jImage;
+                    if (trace) dmp += "<li>paging check=" + itemNbr + "/" + pageNbr + "/" + pageItemNbr;
 
-                    if (jb2 < pageNbr * _PageSize || jImage >= _PageSize)
+                    if (itemNbr < pageNbr * _PageSize || pageItemNbr >= _PageSize)
                     {
                         if (trace)
                         {
-                            if (jImage >= _PageSize)
+                            if (pageItemNbr >= _PageSize)
                             { dmp += "..page size reached"; }
-                            else { dmp += "..skipping page " + jb2; }
+                            else { dmp += "..skipping page " + itemNbr; }
                         }
 
-                        jb2++;
+                        itemNbr++;
 
-                        if (jb2 >= itemMax) break; 
+                        if (itemNbr >= itemMax) break; 
                         continue;
                     }
                 }
@@ -2331,7 +2331,7 @@ namespace EldeRex
 
                 myOut = myOut.Replace("[AccountName]", dv["AccountName"].ToString().Replace("\\", "%5C"));
 
-                string LEmailLink = "";
+                string profileAccountName = "";
                 foreach (DataColumn tC in myTable.Columns)
                 {
 
@@ -2354,15 +2354,15 @@ namespace EldeRex
 
                                     // https://msdn.microsoft.com/en-us/library/office/jj163968.aspx#bk_2013LyncPresenceStatusImage
 
-                                    string nodeID = "<span><img border=0 height=\"12\" src=\"/_layouts/images/imnhdr.gif\" onload=\"IMNRC('" + replaceStr +
+                                    string presenceHtml = "<span><img border=0 height=\"12\" src=\"/_layouts/images/imnhdr.gif\" onload=\"IMNRC('" + replaceStr +
       "')\" ShowOfflinePawn=\"1\" alt=\"presence info\" id=\"AETM_pawn_" + replaceStr + "\" >&nbsp;</span>";
 
 
                                     if (SPVersion >= 15)
                                     {
-                                        jx1++;
+                                        presenceNbr++;
 
-                                        nodeID = "<span class='ms-imnSpan' style='white-space:nowrap'><a class='ms-imnlink ms-spimn-presenceLink' onclick='IMNImageOnClick(event);return false;' href='#'><span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'[sty]><img name='imnmark' title='' class='ms-spimn-img ms-spimn-presence-offline-10x10x32' id='imn_" + teamDirectoryInstanceCounter + "_" + jx1 +
+                                        presenceHtml = "<span class='ms-imnSpan' style='white-space:nowrap'><a class='ms-imnlink ms-spimn-presenceLink' onclick='IMNImageOnClick(event);return false;' href='#'><span class='ms-spimn-presenceWrapper ms-imnImg ms-spimn-imgSize-10x10'[sty]><img name='imnmark' title='' class='ms-spimn-img ms-spimn-presence-offline-10x10x32' id='imn_" + teamDirectoryInstanceID + "_" + presenceNbr +
                                                         ",type=smtp' alt='Offline' src='/_layouts/15/images/spimn.png' sip='" + replaceStr +
                                                         "' showofflinepawn='1'></span></a>";
 
@@ -2371,17 +2371,17 @@ namespace EldeRex
                                         if (myOut.Contains("{" + tC.ColumnName + "/photo")) //image
                                         {
                                             photoCSS = " style='margin-right:0px'";
-                                            nodeID = nodeID.Replace("10x10", "8x72");
-                                            nodeID += "<a onclick='GoToLinkOrDialogNewWindow(this);return false;' href='#'><img style='height: 72px; width: 72px;' src='[picurl]'></a>";
-                                            nodeID = nodeID.Replace("[picurl]", origin + "/_layouts/15/userphoto.aspx?accountname=" + dv["AccountName"].ToString() + "&size=M");
+                                            presenceHtml = presenceHtml.Replace("10x10", "8x72");
+                                            presenceHtml += "<a onclick='GoToLinkOrDialogNewWindow(this);return false;' href='#'><img style='height: 72px; width: 72px;' src='[picurl]'></a>";
+                                            presenceHtml = presenceHtml.Replace("[picurl]", origin + "/_layouts/15/userphoto.aspx?accountname=" + dv["AccountName"].ToString() + "&size=M");
                                         }
 
-                                        nodeID = nodeID.Replace("[sty]", photoCSS);
+                                        presenceHtml = presenceHtml.Replace("[sty]", photoCSS);
 
-                                        nodeID += "</span>";
+                                        presenceHtml += "</span>";
                                     }
 
-                                    myOutVal = nodeID;
+                                    myOutVal = presenceHtml;
 
                                 }
                                 else
@@ -2526,7 +2526,7 @@ namespace EldeRex
                                 {
                                     if (myOut.Contains("{Office/icon"))
                                     {
-                                        myOutVal = "<img src='" + iconPath + "marker.png' border=0 style='cursor:pointer;vertical-align:text-bottom' title='Office'>&nbsp;<a style='color:inherit' target=_blank class=AETMmail title='Office' href='" + mySiteUrl + "Person.aspx?accountname=" + LEmailLink + "'>" + replaceStr + "</a>";
+                                        myOutVal = "<img src='" + iconPath + "marker.png' border=0 style='cursor:pointer;vertical-align:text-bottom' title='Office'>&nbsp;<a style='color:inherit' target=_blank class=AETMmail title='Office' href='" + mySiteUrl + "Person.aspx?accountname=" + profileAccountName + "'>" + replaceStr + "</a>";
                                     }
                                     else
                                     {
@@ -2537,7 +2537,7 @@ namespace EldeRex
                                 {
                                     if (myOut.Contains("{Office/icon"))
                                     {
-                                        myOutVal = "<a class=AETMmail target=_blank title='Office' href='" + mySiteUrl + "Person.aspx?accountname=" + LEmailLink + "'><img src='" + iconPath + "marker.png' border=0 style='cursor:pointer;vertical-align:text-bottom' title='Office'></a>";
+                                        myOutVal = "<a class=AETMmail target=_blank title='Office' href='" + mySiteUrl + "Person.aspx?accountname=" + profileAccountName + "'><img src='" + iconPath + "marker.png' border=0 style='cursor:pointer;vertical-align:text-bottom' title='Office'></a>";
                                     }
                                 }
                             }
@@ -2547,7 +2547,7 @@ namespace EldeRex
                                 {
                                     if (myOut.Contains("{SPS-Location/icon"))
                                     {
-                                        myOutVal = "<img src='" + iconPath + "marker.png' border=0 style='cursor:pointer;vertical-align:text-bottom' title='Location'>&nbsp;<a style='color:inherit' target=_blank class=AETMmail title='Location' href='" + mySiteUrl + "Person.aspx?accountname=" + LEmailLink + "'>" + replaceStr + "</a>";
+                                        myOutVal = "<img src='" + iconPath + "marker.png' border=0 style='cursor:pointer;vertical-align:text-bottom' title='Location'>&nbsp;<a style='color:inherit' target=_blank class=AETMmail title='Location' href='" + mySiteUrl + "Person.aspx?accountname=" + profileAccountName + "'>" + replaceStr + "</a>";
                                     }
                                     else
                                     {
@@ -2558,13 +2558,13 @@ namespace EldeRex
                                 {
                                     if (myOut.Contains("{SPS-Location/icon"))
                                     {
-                                        myOutVal = "<a class=AETMmail target=_blank title='Location' href='" + mySiteUrl + "Person.aspx?accountname=" + LEmailLink + "'><img src='" + iconPath + "marker.png' border=0 style='cursor:pointer;vertical-align:text-bottom' title='Location'></a>";
+                                        myOutVal = "<a class=AETMmail target=_blank title='Location' href='" + mySiteUrl + "Person.aspx?accountname=" + profileAccountName + "'><img src='" + iconPath + "marker.png' border=0 style='cursor:pointer;vertical-align:text-bottom' title='Location'></a>";
                                     }
                                 }
                             }
                             else if (tC.ColumnName == "AccountName")
                             {
-                                LEmailLink = replaceStr;
+                                profileAccountName = replaceStr;
 
                                 if (myOut.Contains("{AccountName/popup}"))
                                 {
@@ -2720,9 +2720,9 @@ namespace EldeRex
                     break;
                 }
 
-                if (++jb2 >= itemMax && jb2 > 0) break;
+                if (++itemNbr >= itemMax && itemNbr > 0) break;
 
-                jImage++;
+                pageItemNbr++;
 
             }
 
@@ -2761,10 +2761,10 @@ namespace EldeRex
                         mytext = "<tr><td style='" + headerCss + "' colspan=" + nbrColumns + ">" + _HeaderText.Substring(1) + "</td></tr>";
                     }
 
-                    int bwd = 2;
-                    if (isTile) bwd = 0;
+                    int cellPadding = 2;
+                    if (isTile) cellPadding = 0;
 
-                    lit = "<table class=AETMcontainer style='border-collapse:collapse;" + _CSSstyle + "' cellpadding=" + bwd + " cellspacing=0>" + mytext + lit + "</table>" ;
+                    lit = "<table class=AETMcontainer style='border-collapse:collapse;" + _CSSstyle + "' cellpadding=" + cellPadding + " cellspacing=0>" + mytext + lit + "</table>" ;
 
                     if (cacheDuration > 0 && htmlCacheEnabled)
                     {
